@@ -6,36 +6,47 @@ using System.Security;
 [SuppressUnmanagedCodeSecurity]
 partial class Module
 {
+    [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe Int32 HeapFree(void* p0, UInt32 p1, void* p2);
 
+    [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe void* GetProcessHeap();
 
+    [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe void* HeapAlloc(void* p0, UInt32 p1, UInt32 p2);
 
+    [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe Int32 srv_paraminfo(srv_proc* p0, Int32 p1, Byte* p2, UInt32* p3, UInt32* p4, Byte* p5, Int32* p6);
 
+    [DllImport("msvcrt")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe UInt32 strlen(SByte* p0);
 
+    [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe Int32 srv_paramsetoutput(srv_proc* p0, Int32 p1, Byte* p2, UInt32 p3, Int32 p4);
 
+    [DllImport("msvcrt", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe void delete(void* p0);
 
+    [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe void* LocalFree(void* p0);
 
+    [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe Int32 srv_sendmsg(srv_proc* p0, Int32 p1, Int32 p2, Byte p3, Byte p4, SByte* p5, Int32 p6, UInt16 p7, SByte* p8, Int32 p9);
 
+    [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe Int32 srv_senddone(srv_proc* p0, UInt16 p1, UInt16 p2, Int32 p3);
 
+    [DllImport("msvcrt", EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe void* @new(UInt32 p0);
 
@@ -50,6 +61,7 @@ partial class Module
     [SpecialName]
     public static unsafe CParameter* ConstructParameter(CParameter* param, srv_proc* pSrvProc, Int32 paramNumber)
     {
+        *((Int32*)param) = 0;
         *((SByte*)((IntPtr)param + 12)) = 0;
         *((Int32*)((IntPtr)param + 4)) = 0;
         *((Int32*)((IntPtr)param + 8)) = 0;

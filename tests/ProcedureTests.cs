@@ -1,0 +1,57 @@
+using Xunit;
+
+public unsafe class ProcedureTests
+{
+    delegate int Procedure(srv_proc* pSrvProc);
+
+    static string Call(Procedure procedure, object input, object pattern, object third)
+    {
+        srv_proc* call = OdsHost.Open(input, pattern, third);
+        try
+        {
+            Assert.Equal(0, procedure(call));
+            return OdsHost.Output(call);
+        }
+        finally
+        {
+            OdsHost.Close(call);
+        }
+    }
+
+    [Fact]
+    public void SplitGivesEachPieceAndNullPastTheEnd()
+    {
+        Assert.Equal("a", Call(Module.xp_regex_split, "a,b,c", ",", 0));
+        Assert.Equal("c", Call(Module.xp_regex_split, "a,b,c", ",", 2));
+        Assert.Null(Call(Module.xp_regex_split, "a,b,c", ",", 3));
+    }
+
+    [Fact]
+    public void FormatExpandsTheFirstMatchAndGivesNullWithNone()
+    {
+        Assert.Equal("425-555-1212", Call(Module.xp_regex_format, "(425) 555-1212",
+            @"^\((\d{3})\) (\d{3})-(\d{4})$", "$1-$2-$3"));
+        Assert.Equal("b=2", Call(Module.xp_regex_format, "a=1 b=2", @"(?<key>b)=(\d)", "${key}=$1"));
+        Assert.Null(Call(Module.xp_regex_format, "abc", @"\d", "$0"));
+    }
+
+    [Theory]
+    [InlineData(new object[] { "a,b", "(", 0 }, "parsing")]
+    [InlineData(new object[] { "a,b", "," }, "srv_paraminfo FAILED. paramNumber was 3")]
+    [InlineData(new object[] { null, ",", 0 }, "input")]
+    public void AFailedCallSendsOneErrorMessage(object[] parameters, string message)
+    {
+        srv_proc* call = OdsHost.Open(parameters);
+        try
+        {
+            Assert.Equal(1, Module.xp_regex_split(call));
+            Assert.Contains(message, OdsHost.Message(call, 0));
+            Assert.Null(OdsHost.Message(call, 1));
+            Assert.Equal(0x2 | 0x1, OdsHost.DoneStatus(call));
+        }
+        finally
+        {
+            OdsHost.Close(call);
+        }
+    }
+}

@@ -81,6 +81,7 @@ public class CSplitter
 			    // Every time the cache is rebuilt, all previously cached splits are gone.
 			    cache = new Hashtable(1024);
 			    _wrCache = new WeakReference(cache);
+			    CPerfCounters.cacheCreateCounter.Increment();
 		    }
         }
         finally {

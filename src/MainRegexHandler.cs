@@ -35,6 +35,8 @@ public partial class Module
     /// </summary>
     public static unsafe int MainRegexHandler(srv_proc* pSrvProc, int mode)
     {
+        CPerfCounters.totalCallsCounter.Increment();
+        CPerfCounters.totalCallsPerSecCounter.Increment();
         CParameter* input = null, pattern = null, third = null;
         try
         {

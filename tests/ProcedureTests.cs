@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 public unsafe class ProcedureTests
@@ -53,5 +56,25 @@ public unsafe class ProcedureTests
         {
             OdsHost.Close(call);
         }
+    }
+
+    static long Counter(string name)
+    {
+        return new PerformanceCounter("xp_regex", name, true).RawValue;
+    }
+
+    [Fact]
+    public void CallsAndSplitCachesAreCounted()
+    {
+        RuntimeHelpers.RunClassConstructor(typeof(CPerfCounters).TypeHandle);
+        long calls = Counter("Total Calls"), misses = Counter("Split Cache Misses"), hits = Counter("Split Cache Hits");
+        string input = Guid.NewGuid().ToString();
+        Call(Module.xp_regex_split, input, "-", 0);
+        Call(Module.xp_regex_split, input, "-", 0);
+        Call(Module.xp_regex_format, "a", "a", "$0");
+        Assert.Equal(calls + 3, Counter("Total Calls"));
+        Assert.Equal(misses + 1, Counter("Split Cache Misses"));
+        Assert.Equal(hits + 1, Counter("Split Cache Hits"));
+        Assert.True(Counter("Split Cache Creations") >= 1);
     }
 }

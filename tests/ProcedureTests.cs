@@ -22,6 +22,12 @@ public unsafe class ProcedureTests
     }
 
     [Fact]
+    public void VersionIsOds70()
+    {
+        Assert.Equal(0x07000000u, Module.__GetXpVersion());
+    }
+
+    [Fact]
     public void SplitGivesEachPieceAndNullPastTheEnd()
     {
         Assert.Equal("a", Call(Module.xp_regex_split, "a,b,c", ",", 0));

@@ -39,6 +39,12 @@ static void set_value(param *p, const void *data, int length)
     }
 }
 
+/* The call's parameter of this 1-based number, or NULL when it has none. */
+static param *find(srv_proc *call, int number)
+{
+    return number >= 1 && number <= call->count ? &call->params[number - 1] : NULL;
+}
+
 /* Adds the next parameter; data NULL gives a NULL value. */
 int ods_param(srv_proc *call, unsigned char type, const void *data, int length, int max_length)
 {
@@ -53,7 +59,8 @@ int ods_param(srv_proc *call, unsigned char type, const void *data, int length, 
 
 const char *ods_output(srv_proc *call, int number)
 {
-    return number >= 1 && number <= call->count ? call->params[number - 1].data : NULL;
+    param *p = find(call, number);
+    return p ? p->data : NULL;
 }
 
 const char *ods_message(srv_proc *call, int index)
@@ -78,9 +85,9 @@ void ods_close(srv_proc *call)
 int srv_paraminfo(srv_proc *call, int number, unsigned char *type, unsigned int *max_length,
                   unsigned int *length, unsigned char *data, int *is_null)
 {
-    if (number < 1 || number > call->count)
+    param *p = find(call, number);
+    if (!p)
         return 0;
-    param *p = &call->params[number - 1];
     *type = p->type;
     *max_length = p->max_length > 0 ? p->max_length : p->length;
     *length = p->length;
@@ -93,9 +100,9 @@ int srv_paraminfo(srv_proc *call, int number, unsigned char *type, unsigned int 
 int srv_paramsetoutput(srv_proc *call, int number, unsigned char *data, unsigned int length,
                        int is_null)
 {
-    if (number < 1 || number > call->count)
+    param *p = find(call, number);
+    if (!p)
         return 0;
-    param *p = &call->params[number - 1];
     if (p->max_length <= 0 || (!is_null && length > (unsigned int)p->max_length))
         return 0;
     set_value(p, is_null ? NULL : data, length);

@@ -63,8 +63,8 @@ public class CSplitter
 	}
 
     /// <summary>
-    /// Only the fetch-or-create step is locked; reads and adds on the returned Hashtable happen
-    /// outside SyncRoot.
+    /// Only the fetch-or-create step is locked here; reads on the returned Hashtable happen outside
+    /// SyncRoot, and SplitAndCache takes it for its add, as a Hashtable allows one writer at a time.
     /// </summary>
     private static Hashtable GetCache()
     {
@@ -98,8 +98,9 @@ public class CSplitter
 		//split the input string up
 		string [] pieces = Regex.Split(input, regex);
 
-		//add the string to the cache
-		cache.Add(cacheKey, pieces);
+		//add the string to the cache; another thread may have added the same key since the miss
+		lock(SyncRoot)
+			cache[cacheKey] = pieces;
 
 		//return the appropriate piece
 		if(index >= pieces.Length)

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Xunit;
 
 public unsafe class ProcedureTests
@@ -42,6 +43,34 @@ public unsafe class ProcedureTests
             @"^\((\d{3})\) (\d{3})-(\d{4})$", "$1-$2-$3"));
         Assert.Equal("b=2", Call(Module.xp_regex_format, "a=1 b=2", @"(?<key>b)=(\d)", "${key}=$1"));
         Assert.Null(Call(Module.xp_regex_format, "abc", @"\d", "$0"));
+    }
+
+    [Fact]
+    public void SplitsOfOneNewInputAtOnceAllSucceed()
+    {
+        for (int round = 0; round < 1000; round++)
+        {
+            string input = Guid.NewGuid().ToString();
+            Barrier start = new Barrier(4);
+            string[] outputs = new string[4];
+            Thread[] threads = new Thread[4];
+            for (int i = 0; i < threads.Length; i++)
+            {
+                int n = i;
+                threads[n] = new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    try { outputs[n] = Call(Module.xp_regex_split, input, "-", 1); }
+                    catch (Exception e) { outputs[n] = e.Message; }
+                });
+                threads[n].Start();
+            }
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+            Assert.All(outputs, output => Assert.Equal(input.Split('-')[1], output));
+        }
     }
 
     [Theory]

@@ -105,11 +105,14 @@ public unsafe class ProcedureTests
         long calls = Counter("Total Calls"), misses = Counter("Split Cache Misses"), hits = Counter("Split Cache Hits");
         string input = Guid.NewGuid().ToString();
         Call(Module.xp_regex_split, input, "-", 0);
+        long creations = Counter("Split Cache Creations");
         Call(Module.xp_regex_split, input, "-", 0);
+        // A cache that the collector took between the two splits is made anew, and the second misses.
+        long rebuilt = Counter("Split Cache Creations") - creations;
         Call(Module.xp_regex_format, "a", "a", "$0");
         Assert.Equal(calls + 3, Counter("Total Calls"));
-        Assert.Equal(misses + 1, Counter("Split Cache Misses"));
-        Assert.Equal(hits + 1, Counter("Split Cache Hits"));
+        Assert.Equal(misses + 1 + rebuilt, Counter("Split Cache Misses"));
+        Assert.Equal(hits + 1 - rebuilt, Counter("Split Cache Hits"));
         Assert.True(Counter("Split Cache Creations") >= 1);
     }
 }

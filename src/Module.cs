@@ -8,7 +8,7 @@ partial class Module
 {
     [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe Int32 HeapFree(void* p0, UInt32 p1, void* p2);
+    public static extern unsafe Int32 HeapFree(void* heap, UInt32 flags, void* block);
 
     [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -16,39 +16,39 @@ partial class Module
 
     [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe void* HeapAlloc(void* p0, UInt32 p1, UInt32 p2);
+    public static extern unsafe void* HeapAlloc(void* heap, UInt32 flags, UInt32 size);
 
     [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe Int32 srv_paraminfo(srv_proc* p0, Int32 p1, Byte* p2, UInt32* p3, UInt32* p4, Byte* p5, Int32* p6);
+    public static extern unsafe Int32 srv_paraminfo(srv_proc* pSrvProc, Int32 paramNumber, Byte* type, UInt32* maxLength, UInt32* length, Byte* data, Int32* isNull);
 
     [DllImport("msvcrt")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe UInt32 strlen(SByte* p0);
+    public static extern unsafe UInt32 strlen(SByte* text);
 
     [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe Int32 srv_paramsetoutput(srv_proc* p0, Int32 p1, Byte* p2, UInt32 p3, Int32 p4);
+    public static extern unsafe Int32 srv_paramsetoutput(srv_proc* pSrvProc, Int32 paramNumber, Byte* data, UInt32 length, Int32 isNull);
 
     [DllImport("msvcrt", EntryPoint = "free")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe void delete(void* p0);
+    public static extern unsafe void delete(void* block);
 
     [DllImport("kernel32")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe void* LocalFree(void* p0);
+    public static extern unsafe void* LocalFree(void* block);
 
     [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe Int32 srv_sendmsg(srv_proc* p0, Int32 p1, Int32 p2, Byte p3, Byte p4, SByte* p5, Int32 p6, UInt16 p7, SByte* p8, Int32 p9);
+    public static extern unsafe Int32 srv_sendmsg(srv_proc* pSrvProc, Int32 type, Int32 number, Byte severity, Byte state, SByte* procedure, Int32 procedureLength, UInt16 line, SByte* message, Int32 messageLength);
 
     [DllImport("opends60")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe Int32 srv_senddone(srv_proc* p0, UInt16 p1, UInt16 p2, Int32 p3);
+    public static extern unsafe Int32 srv_senddone(srv_proc* pSrvProc, UInt16 status, UInt16 command, Int32 count);
 
     [DllImport("msvcrt", EntryPoint = "malloc")]
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-    public static extern unsafe void* @new(UInt32 p0);
+    public static extern unsafe void* @new(UInt32 size);
 
     [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
     public static extern unsafe Int32 d(void* p0, UInt32 p1, void* p2);

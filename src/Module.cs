@@ -61,35 +61,34 @@ partial class Module
     [SpecialName]
     public static unsafe CParameter* ConstructParameter(CParameter* param, srv_proc* pSrvProc, Int32 paramNumber)
     {
-        *((Int32*)param) = 0;
-        *((SByte*)((IntPtr)param + 12)) = 0;
-        *((Int32*)((IntPtr)param + 4)) = 0;
-        *((Int32*)((IntPtr)param + 8)) = 0;
+        param->data = 0;
+        param->type = 0;
+        param->maxLength = 0;
+        param->length = 0;
         // The null flag starts at 1, so the buffer is only allocated if srv_paraminfo reports a
         // non-null value.
-        CParameter* pIsNull = (CParameter*)((IntPtr)param + 16);
-        *((Int32*)pIsNull) = 1;
-        if (srv_paraminfo(pSrvProc, paramNumber, (Byte*)((IntPtr)param + 12), (UInt32*)((IntPtr)param + 4), (UInt32*)((IntPtr)param + 8), (Byte*)0, (Int32*)pIsNull) == 0)
+        param->isNull = 1;
+        if (srv_paraminfo(pSrvProc, paramNumber, &param->type, (UInt32*)&param->maxLength, (UInt32*)&param->length, (Byte*)0, &param->isNull) == 0)
         {
             throw new ApplicationException(String.Format("srv_paraminfo FAILED. paramNumber was {0}", paramNumber));
         }
         // The first srv_paraminfo call passes a null data pointer and only fetches type, lengths
         // and the null flag; the second call copies the value into the buffer.
-        if (*((Int32*)pIsNull) == 0)
+        if (param->isNull == 0)
         {
             // One extra byte past the actual length leaves room for a terminator, e.g. a 10-byte
             // value gets an 11-byte block.
-            Int32 data = (Int32)HeapAlloc(GetProcessHeap(), 0, (UInt32)(*((Int32*)((IntPtr)param + 8)) + 1));
-            *((Int32*)param) = data;
+            Int32 data = (Int32)HeapAlloc(GetProcessHeap(), 0, (UInt32)(param->length + 1));
+            param->data = data;
             if (data == 0)
             {
                 throw new ApplicationException(String.Format("HeapAlloc() FAILED. paramNumber was {0}", paramNumber));
             }
-            if (srv_paraminfo(pSrvProc, paramNumber, (Byte*)((IntPtr)param + 12), (UInt32*)((IntPtr)param + 4), (UInt32*)((IntPtr)param + 8), (Byte*)data, (Int32*)pIsNull) == 0)
+            if (srv_paraminfo(pSrvProc, paramNumber, &param->type, (UInt32*)&param->maxLength, (UInt32*)&param->length, (Byte*)data, &param->isNull) == 0)
             {
                 // The block is released before throwing because the caller never gets the
                 // parameter back to destruct it.
-                HeapFree(GetProcessHeap(), 0, (void*)*((Int32*)param));
+                HeapFree(GetProcessHeap(), 0, (void*)param->data);
                 throw new ApplicationException(String.Format("srv_paraminfo FAILED (second time). paramNumber was {0}", paramNumber));
             }
         }
@@ -102,7 +101,7 @@ partial class Module
     /// </summary>
     public static unsafe void DestructParameter(CParameter* param)
     {
-        UInt32 data = (UInt32)(*((Int32*)param));
+        UInt32 data = (UInt32)param->data;
         if (data != 0)
         {
             HeapFree(GetProcessHeap(), 0, (void*)data);
@@ -138,7 +137,7 @@ partial class Module
     /// </summary>
     public static unsafe void* DeleteParameter(CParameter* param, UInt32 flags)
     {
-        UInt32 data = (UInt32)(*((Int32*)param));
+        UInt32 data = (UInt32)param->data;
         if (data != 0)
         {
             HeapFree(GetProcessHeap(), 0, (void*)data);

@@ -49,7 +49,7 @@ public class CSplitter
 			if(index >= pieces.Length)
 				return null;
 
-            return (string)pieces[index];
+            return pieces[index];
 		}
 		else
 		{
